@@ -62,6 +62,7 @@ public class AldaVo : ServiceBase
             lock (gate)
             {
                 string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "GalnoRia");
+                Directory.CreateDirectory(folder);
                 string log = Path.Combine(folder, "service.log");
                 if (File.Exists(log) && new FileInfo(log).Length > 5 * 1024 * 1024)
                 {
