@@ -15,7 +15,7 @@ stop() { last=$(server); started="$started $last"; kill -TERM "$svc"; within eva
 cleanup() { kill -KILL $started $(server) $svc 2>/dev/null; rm -f "$lock"; }
 trap cleanup EXIT
 
-rm -rf /usr/share/GalnoRia
+rm -rf "${log%/*}"
 start
 check "start: stand-in's stdout and stderr lines are in service.log" \
   eval 'grep -q "GalnoRiaServer pid [0-9]* in $out$" "$log" && grep -q "GalnoRiaServer stderr line" "$log"'
