@@ -22,6 +22,9 @@ check "start: stand-in's stdout and stderr lines are in service.log" \
 first=$(server)
 kill -KILL "$first"
 check "restart: a new server runs after the old one is killed" eval 'server | grep -vqx "$first"'
+second=$(server)
+mv "$out/GalnoRiaServer.exe" "$out/away.exe" && kill -KILL "$second" && sleep 11 && mv "$out/away.exe" "$out/GalnoRiaServer.exe"
+check "restart: a failed relaunch is tried again" eval 'server | grep -vqx "$second"'
 stop
 check "stop: the last server process is gone" eval '! kill -0 "$last"'
 

@@ -49,7 +49,8 @@ public class AldaVo : ServiceBase
         child.StartInfo = info;
         child.OutputDataReceived += delegate(object s, DataReceivedEventArgs e) { Log(e.Data); };
         child.ErrorDataReceived += delegate(object s, DataReceivedEventArgs e) { Log(e.Data); };
-        child.Start();
+        try { child.Start(); }
+        catch { child.Dispose(); child = null; throw; }
         child.BeginOutputReadLine();
         child.BeginErrorReadLine();
     }
